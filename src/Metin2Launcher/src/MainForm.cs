@@ -104,7 +104,7 @@ namespace VelroRen.Launcher
             Label subtitle = new Label
 					{
                     AutoSize = true,
-					Text = "Launcher oficial & actualizari securizate SHA-256",
+					Text = "Launcher oficial && actualizari securizate SHA-256",
 					Font = new Font("Segoe UI", 10F),
 					ForeColor = Color.FromArgb(210, 210, 210),
 					Location = new Point(31, 72)
